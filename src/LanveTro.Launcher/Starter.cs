@@ -88,7 +88,7 @@ public static class Starter
                 using (p)
                     try
                     {
-                        if ((p.MainModule?.FileName ?? "").StartsWith(dir,
+                        if (p.Id != Environment.ProcessId && (p.MainModule?.FileName ?? "").StartsWith(dir,
                                 StringComparison.OrdinalIgnoreCase))
                             return true;
                     }
