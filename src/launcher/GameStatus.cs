@@ -1,5 +1,8 @@
 namespace LanveTro.Launcher;
 
+/// <summary>Checking = not checked yet, the state a new result starts in.</summary>
+public enum GameState { Checking, Live, Maintenance, NoSignal }
+
 public sealed class GameStatusResult
 {
     public GameState State;
