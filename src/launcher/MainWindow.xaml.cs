@@ -42,9 +42,7 @@ public partial class MainWindow : Window
         AskAboutLastCrash();
 
         ShowStatus(new GameStatusResult());
-        Account.Text = _settings.RememberPassword && CredentialStore.Exists
-            ? CredentialStore.RememberedAccount() ?? _settings.AccountName
-            : _settings.AccountName;
+        Account.Text = (_settings.RememberPassword ? CredentialStore.RememberedAccount() : null) ?? _settings.AccountName;
         Remember.IsChecked = _settings.RememberPassword;
         GameFolder.Text = _settings.ClassicFolder;
         Video.IsChecked = _settings.BackgroundVideo;
