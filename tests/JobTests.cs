@@ -140,10 +140,10 @@ public class JobTests
         const string original = "# Height = 1\nWidth = 800\nHeight=600\n";
         string folder = GameFolder(("options.cfg", original));
         Assert.Null(ClassicOptions.Write(folder, new Dictionary<string, string> { ["height"] = "768", ["Gamma"] = "1.2" }));
-        Assert.Equal(["# Height = 1", "Width = 800", "Height = 768", "Gamma = 1.2"], File.ReadAllLines(ClassicOptions.File_(folder)));
+        Assert.Equal(["# Height = 1", "Width = 800", "Height = 768", "Gamma = 1.2"], File.ReadAllLines(ClassicOptions.FilePath(folder)));
         Assert.Null(ClassicOptions.Write(folder, new Dictionary<string, string> { ["Width"] = "1024" }));
         Assert.Equal("1024", ClassicOptions.Read(folder)["width"]);
-        Assert.Equal(original, File.ReadAllText(ClassicOptions.File_(folder) + ".bak-launcher"));
+        Assert.Equal(original, File.ReadAllText(ClassicOptions.FilePath(folder) + ".bak-launcher"));
 
         Assert.Equal("options.cfg not found - start the game once first.",
                      ClassicOptions.Write(GameFolder(), new Dictionary<string, string> { ["Width"] = "1" }));

@@ -6,7 +6,7 @@ using System.IO;
 /// <summary>Options file + starting the game.</summary>
 public static class ClassicOptions
 {
-    public static string File_(string folder) => Path.Combine(folder ?? "", "options.cfg");
+    public static string FilePath(string folder) => Path.Combine(folder ?? "", "options.cfg");
 
     // The .cfg is plain "Key = value" lines, '=' optionally spaced,
     // '#' comments.
@@ -15,7 +15,7 @@ public static class ClassicOptions
         Dictionary<string, string> d = new(StringComparer.OrdinalIgnoreCase);
         try
         {
-            foreach (string l in System.IO.File.ReadLines(File_(folder)))
+            foreach (string l in File.ReadLines(FilePath(folder)))
             {
                 int i = l.IndexOf('=');
                 if (i < 0 || l.TrimStart().StartsWith("#")) continue;
@@ -30,12 +30,12 @@ public static class ClassicOptions
     // the game's own format. The first save keeps a backup.
     public static string? Write(string folder, IDictionary<string, string> values)
     {
-        string f = File_(folder);
-        if (!System.IO.File.Exists(f))
+        string f = FilePath(folder);
+        if (!File.Exists(f))
             return "options.cfg not found - start the game once first.";
         try
         {
-            List<string> lines = System.IO.File.ReadAllLines(f).ToList();
+            List<string> lines = File.ReadAllLines(f).ToList();
             Dictionary<string, string> left = new(values, StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < lines.Count; i++)
             {
@@ -48,8 +48,8 @@ public static class ClassicOptions
             }
             foreach (var kv in left) lines.Add(kv.Key + " = " + kv.Value);   // a key it didn't have yet
             string bak = f + ".bak-launcher";
-            if (!System.IO.File.Exists(bak)) System.IO.File.Copy(f, bak);
-            System.IO.File.WriteAllLines(f, lines);
+            if (!File.Exists(bak)) File.Copy(f, bak);
+            File.WriteAllLines(f, lines);
             return null;
         }
         catch (Exception x)
@@ -77,7 +77,7 @@ public static class Starter
     }
 
     public static bool Installed(string folder) =>
-        System.IO.File.Exists(Path.Combine(folder ?? "", "LanveTro-Play.exe"));
+        File.Exists(Path.Combine(folder ?? "", "LanveTro-Play.exe"));
 
     // Another starter or launcher running out of the same folder.
     public static bool ChainRunning(string folder)
