@@ -95,9 +95,9 @@ public static class CredentialStore
     /// <summary>The account name only - for prefilling the box; the password bytes are zeroed at once.</summary>
     public static string? RememberedAccount()
     {
-        byte[]? hash = Load(out string? account);
-        if (hash == null) return null;
-        CryptographicOperations.ZeroMemory(hash);
+        byte[]? password = Load(out string? account);
+        if (password == null) return null;
+        CryptographicOperations.ZeroMemory(password);
         return account;
     }
 
