@@ -13,13 +13,13 @@ public partial class App : Application
         if (Interlocked.Exchange(ref _crashing, 1) != 0) return;
         try
         {
-            Paths.Log("[CRASH12] launcher crashed (" + where + "): " + e.GetType().Name);
+            Paths.Log("launcher crashed (" + where + "): " + e.GetType().Name);
             string path = ReportClient.WriteCrash(e);
             ReportClient.ClearRunning();
             if (!Offscreen)
             {
                 string why = ReportClient.OpenStarterReport(ReportClient.Folder(LauncherSettings.Load()), "launcher", path);
-                if (why != null) Paths.Log("[CRASH12] report window not opened: " + why);
+                if (why != null) Paths.Log("report window not opened: " + why);
             }
         }
         catch { }
@@ -43,7 +43,7 @@ public partial class App : Application
         TaskScheduler.UnobservedTaskException += (_, x) =>
         {
             x.SetObserved();
-            Paths.Log("[CRASH12] background task error (ignored): " + x.Exception?.InnerException?.GetType().Name);
+            Paths.Log("background task error (ignored): " + x.Exception?.InnerException?.GetType().Name);
         };
 
         var win = new MainWindow();
