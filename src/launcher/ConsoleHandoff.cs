@@ -299,11 +299,11 @@ public sealed class ConsoleHandoff : IDisposable
     private byte[]? Read(uint va, int n)
     {
         var b = new byte[n];
-        return Native.ReadProcessMemory(_h, (nint)va, b, n, out var r) && (long)r == n ? b : null;
+        return Native.ReadProcessMemory(_h, (nint)va, b, n, out var r) && r == n ? b : null;
     }
 
     private unsafe bool WriteRaw(uint va, byte* src, int n) =>
-        _h != IntPtr.Zero && Native.WriteProcessMemory(_h, (nint)va, src, n, out var w) && (long)w == n;
+        _h != IntPtr.Zero && Native.WriteProcessMemory(_h, (nint)va, src, n, out var w) && w == n;
 
     public void Dispose()
     {
