@@ -15,12 +15,12 @@ public sealed class GlyphRain : FrameworkElement
     sealed class Drop
     {
         public double X, Y, Speed, Size, Alpha, Twinkle;
-        public int G;
+        public int Glyph;
     }
 
     static readonly List<ImageSource> Glyphs = new();
-    readonly List<Drop> _d = new();
-    readonly Random _r = new(0x77B);
+    readonly List<Drop> _drops = new();
+    readonly Random _random = new(0x77B);
     TimeSpan _last;
 
     static GlyphRain()
@@ -51,23 +51,23 @@ public sealed class GlyphRain : FrameworkElement
 
     void Seed()
     {
-        _d.Clear();
+        _drops.Clear();
         if (Glyphs.Count == 0 || ActualWidth < 10) return;
         int cols = Math.Max(1, (int)(ActualWidth / 46));
         for (int c = 0; c < cols; c++)
             for (int k = 0; k < 2; k++)
-                _d.Add(NewDrop(c * 46 + _r.Next(0, 12), _r.NextDouble() * ActualHeight * 1.2 - 60));
+                _drops.Add(NewDrop(c * 46 + _random.Next(0, 12), _random.NextDouble() * ActualHeight * 1.2 - 60));
         InvalidateVisual();
     }
 
     Drop NewDrop(double x, double y) => new()
     {
         X = x, Y = y,
-        Speed = 7 + _r.NextDouble() * 14,
-        Size = 16 + _r.Next(0, 3) * 6,
-        Alpha = 0.06 + _r.NextDouble() * 0.16,
-        G = _r.Next(Glyphs.Count),
-        Twinkle = _r.NextDouble() * Math.PI * 2,
+        Speed = 7 + _random.NextDouble() * 14,
+        Size = 16 + _random.Next(0, 3) * 6,
+        Alpha = 0.06 + _random.NextDouble() * 0.16,
+        Glyph = _random.Next(Glyphs.Count),
+        Twinkle = _random.NextDouble() * Math.PI * 2,
     };
 
     // Offscreen rendering: the rain is stepped at a fixed 10 fps instead of
@@ -75,7 +75,7 @@ public sealed class GlyphRain : FrameworkElement
     // picture on any machine.
     public void Advance(int frames)
     {
-        if (_d.Count == 0) Seed();
+        if (_drops.Count == 0) Seed();
         for (int i = 0; i < frames; i++) Step(0.1);
         InvalidateVisual();
     }
@@ -92,20 +92,20 @@ public sealed class GlyphRain : FrameworkElement
 
     void Step(double dt)
     {
-        for (int i = 0; i < _d.Count; i++)
+        for (int i = 0; i < _drops.Count; i++)
         {
-            Drop d = _d[i];
+            Drop d = _drops[i];
             d.Y += d.Speed * dt;
             d.Twinkle += dt * 0.8;
-            if (d.Y > ActualHeight + 40) _d[i] = NewDrop(d.X, -40 - _r.Next(0, 120));
+            if (d.Y > ActualHeight + 40) _drops[i] = NewDrop(d.X, -40 - _random.Next(0, 120));
         }
     }
 
     protected override void OnRender(DrawingContext dc)
     {
-        foreach (Drop d in _d)
+        foreach (Drop d in _drops)
         {
-            ImageSource img = Glyphs[d.G];
+            ImageSource img = Glyphs[d.Glyph];
             double w = d.Size * img.Width / Math.Max(img.Width, img.Height);
             double h = d.Size * img.Height / Math.Max(img.Width, img.Height);
             dc.PushOpacity(d.Alpha * (0.75 + 0.25 * Math.Sin(d.Twinkle)));
